@@ -39,11 +39,13 @@ namespace Concord.SDK.Logging
          private static String hostName = null;
 
          /// <summary>
-         /// These statics are shared across threads, so concurrent calls can overwrite each other's
-         /// file and line before they are copied into the MDC.
+         /// Each thread keeps its own file and line until they are copied into its MDC.
          /// </summary>
+         [ThreadStatic]
          private static StackFrame sf;
+         [ThreadStatic]
          private static String app;
+         [ThreadStatic]
          private static String line;
 
          static ConcordLogger()
