@@ -149,7 +149,16 @@ namespace Concord.SDK.Logging
 
         private static void OnWhatchedFileChange(object state)
         {
-            OpenConfigurationFile(XmlProcessMode.ReadAppSettings);        
+            // Nothing above this timer thread can catch, so a file that can't be read yet, such
+            // as one still being written, is left for its next change.
+            try
+            {
+                OpenConfigurationFile(XmlProcessMode.ReadAppSettings);
+            }
+            catch (Exception ex)
+            {
+                Debug.WriteLine(ex.Message);
+            }
         }
 
         private static void OpenConfigurationFile(XmlProcessMode xmlProcessMode)
